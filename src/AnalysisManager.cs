@@ -52,6 +52,23 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
     private readonly KeyedSemaphore<DatatypeId> _datatypeStatesAccess;
     private readonly AsyncSpinLock _profilesSync;
 
+    public AnalysisManager() : base(LogId)
+    {
+        _datatypeCache = new();
+        _stateWatcher = new();
+        _runningAnalysesAccess = new();
+        _datatypeStates = new();
+        _datatypeStatesAccess = new();
+        _profilesSync = new();
+
+        _notificationSupport.AddCondition(IsBaseInitialized);
+        _notificationSupport.AddCondition(HasStartedAnalyzers);
+        _notificationSupport.AddCondition(AreDatatypeStatesLoaded);
+        _notificationSupport.InitializationStateNotification += ForwardInitializationStateNotification;
+        PluginsStarted += OnInitializationConditionsChanged;
+        _ = MonitorBaseInitializationAsync();
+    }
+
     //
     // Agent interface methods.
     //
