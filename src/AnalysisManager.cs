@@ -235,9 +235,8 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
 
         static (DateTimeOffset, DateTimeOffset) ComputeDailyTimeRange(DateOnly date, IDtpLog log)
         {
-            // The offset is taken from the current moment, not from the requested date, so a date
-            // on the other side of a daylight saving change gets today's offset.
-            var fromTime = date.ToLocalMidnight(DateTimeOffset.Now.GetLocalUtcOffset());
+            // The day starts at its own local midnight, with the UTC offset of that date.
+            var fromTime = date.ToLocalMidnight(TimeZoneInfo.Local.GetUtcOffset(date.ToDateTime(TimeOnly.MinValue)));
             var toTime = fromTime.AddDays(1);
             ValidateTimeParameters(fromTime, toTime, log);
             return (fromTime, toTime);
@@ -263,7 +262,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
         using var linkedToken = base.LinkToken(ct);
 
         await ThrowIfDisabledDatatypeAsync(datatypeId, linkedToken.Token).ConfigureAwait(true);
-        var fromTime = firstDayOfWeek.ToLocalMidnight(DateTimeOffset.Now.GetLocalUtcOffset());
+        var fromTime = firstDayOfWeek.ToLocalMidnight(TimeZoneInfo.Local.GetUtcOffset(firstDayOfWeek.ToDateTime(TimeOnly.MinValue)));
         var toTime = fromTime.AddDays(7);
         LogAction("Weekly Analysis", datatypeId, itemId, fromTime, toTime);
         ValidateTimeParameters(fromTime, toTime, _log);
@@ -359,9 +358,8 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
         using var linkedToken = base.LinkToken(ct);
 
         await ThrowIfDisabledDatatypeAsync(datatypeId, linkedToken.Token).ConfigureAwait(true);
-        // The offset is taken at the current time, as in the daily and weekly ranges, not at the
-        // first of the month.
-        var fromTime = new DateTimeOffset(monthAndYear.Year, monthAndYear.Month, 1, 0, 0, 0, TimeZoneInfo.Local.GetUtcOffset(DateTime.Now));
+        // The offset is taken at the first of the month, as in the daily and weekly ranges.
+        var fromTime = new DateTimeOffset(monthAndYear.Year, monthAndYear.Month, 1, 0, 0, 0, TimeZoneInfo.Local.GetUtcOffset(new DateTime(monthAndYear.Year, monthAndYear.Month, 1)));
         // The range length follows the calendar: for February 2024 this gives 29 days, so toTime
         // is midnight on 1 March.
         var days = DateTime.DaysInMonth(monthAndYear.Year, monthAndYear.Month);

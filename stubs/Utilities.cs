@@ -183,8 +183,6 @@ namespace Torritix.TechHub.Sdk.Common.Utilities.Extensions
         public static DateTimeOffset ToLocalMidnight(this DateOnly date, TimeSpan utcOffset)
             => new(date.ToDateTime(TimeOnly.MinValue), utcOffset);
 
-        public static TimeSpan GetLocalUtcOffset(this DateTimeOffset time) => TimeZoneInfo.Local.GetUtcOffset(time);
-
         public static DateOnly ToDateOnly(this DateTimeOffset time) => DateOnly.FromDateTime(time.DateTime);
     }
 

@@ -10,6 +10,17 @@ using Xunit;
 
 namespace AnalysisManagerTests;
 
+internal static class BerlinTime
+{
+    /// <summary>The tests run in a zone with daylight saving time.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Set()
+    {
+        Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+        TimeZoneInfo.ClearCachedData();
+    }
+}
+
 public class AnalysisManagerTests
 {
     private static readonly DatatypeId Activity = new("activity");
@@ -47,5 +58,19 @@ public class AnalysisManagerTests
 
         var totals = items.Cast<IntervalTotalItem>().ToDictionary(i => i.ItemId.Value!, i => i.Total);
         Assert.Equal(new Dictionary<string, TimeSpan> { ["pc1"] = TimeSpan.FromHours(3), ["pc2"] = TimeSpan.FromHours(3) }, totals);
+    }
+
+    [Fact]
+    public async Task DailyRangeStartsAtTheRequestedDatesOwnMidnight()
+    {
+        // a past date whose UTC offset is not today's
+        var day = TimeZoneInfo.Local.IsDaylightSavingTime(DateTime.Now) ? new DateOnly(2026, 1, 15) : new DateOnly(2026, 7, 1);
+        Sample("pc1", day, 0, 1);
+        Sample("pc1", day, 23, 1);
+        var manager = await StartAsync();
+
+        var items = await manager.RunDailyAnalysisAsync(App, ActivityTime, ItemId.All, day, CancellationToken.None);
+
+        Assert.Equal(TimeSpan.FromHours(2), Assert.IsType<IntervalTotalItem>(Assert.Single(items)).Total);
     }
 }
