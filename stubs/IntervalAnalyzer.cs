@@ -40,8 +40,6 @@ public class IntervalAnalyzer : IAnalyzer
 
     public void OnStartPlugin() { }
 
-    public void OnStopPlugin() { }
-
     /// <summary>One item per item (all, or the one asked for): the total of its samples' intervals. No samples, no items.</summary>
     public IEnumerable<IAnalysisDatatypeItem> RunAnalysis(DatatypeId datatypeId, ItemId itemId, DateTimeOffset fromTime, DateTimeOffset toTime, Dictionary<Type, IEnumerable<SampleData>> samples, CancellationToken ct)
         => samples.Values.SelectMany(s => s).Select(s => s.Data).OfType<ICollectionDatatypeItem>()

@@ -1,7 +1,6 @@
 // Stand-in for the plug-in framework's contracts: plug-in info, the plug-in interfaces, the attributes the host reads
 // when it loads a plug-in, and the plug-in ids.
 using Torritix.Client.Framework.Interfaces;
-using Torritix.TechHub.Common;
 using Torritix.TechHub.Common.PluginInterfaces.Instrumentation;
 using Torritix.TechHub.Sdk.Common;
 using Torritix.TechHub.Sdk.Common.Identifiers;
@@ -26,7 +25,6 @@ namespace Torritix.Client.Framework.Interfaces
     {
         AgentPluginInfo GetAgentPluginInfo();
         void OnStartPlugin();
-        void OnStopPlugin();
     }
 }
 
