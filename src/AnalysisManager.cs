@@ -306,8 +306,8 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
             // Checking daily date range to see if have data details from database. if any daily details are missing from database, run RunDailyAnalysisAsync for retrieving daily details.
             var dateRangesRetrieved = retrievedData.Select(x => (x.FromTime, x.ToTime));
             // Each missing day is analysed through RunDailyAnalysisAsync, which takes its own
-            // daily locks and may store a new result. The daily results are gathered here, but the
-            // method returns whatever CheckForCachedDataAsync finds afterwards.
+            // daily locks and may store a new result. The daily results are gathered here and
+            // answer the request while the week is in progress.
             foreach (var day in expectedDates)
             {
                 // A day counts as covered when some stored range lies fully inside that day, from
@@ -329,15 +329,16 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
                     return retValue;
                 }
             }
+
+            // Reached when the week is still in progress (the predicate is false) or when nothing was
+            // found in the cache or the store.
+            return LatestRunOfEachDay(retrievedData, itemId);
         }
         finally
         {
             locked?.Dispose();
             lockedAll?.Dispose();
         }
-        // Reached when the week is still in progress (the predicate is false) or when nothing was
-        // found in the cache or the store.
-        return Enumerable.Empty<IAnalysisDatatypeItem>();
 
         static Func<DateTimeOffset, bool> AlwaysDontCareDate(IEnumerable<DateOnly> dates)
         {
@@ -422,14 +423,14 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
                     return retValue;
                 }
             }
+
+            return LatestRunOfEachDay(retrievedData, itemId);
         }
         finally
         {
             locked?.Dispose();
             lockedAll?.Dispose();
         }
-
-        return Enumerable.Empty<IAnalysisDatatypeItem>();
 
         static Func<DateTimeOffset, bool> AlwaysDontCareDate(IEnumerable<DateOnly> dates)
         {
@@ -562,11 +563,11 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
             if (!analysis.Any())
             {
                 var now = DateTimeOffset.Now;
-                // While "now" is inside the range, an empty result is returned without storing
-                // anything, so a later request can still produce data for that period.
-                if (now >= fromTime && now <= toTime)
+                // Until the range is over, an empty result is returned without storing anything,
+                // so a later request can still produce data for that period.
+                if (now <= toTime)
                 {
-                    // the analyzed period is still in progress, nothing is stored yet
+                    // the analyzed period is still in progress or yet to come, nothing is stored yet
                     return analysis;
                 }
 
@@ -705,17 +706,8 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
 
         async Task<List<IAnalysisDatatypeItem>> LoadLatestAnalysisAsync(DatatypeId datatypeId, ItemId itemId, DateTimeOffset fromTime, DateTimeOffset toTime, CancellationToken ct)
         {
-            // keep only the most recent analysis run of the requested period
-            var latest = await _analyticsDm.LoadDailyAnalysisDataAsync(datatypeId, fromTime, toTime, ct)
-                .Where(x => itemId.IsAll || x.ItemId == itemId)
-                .GroupBy(x => x.AnalysisId)
-                .OrderByDescendingAwait(async x => await x.MaxAsync(y => y.Timestamp))
-                .FirstOrDefaultAsync(ct).ConfigureAwait(false);
-
             // Returns an empty list, never null, when no run is stored for the range.
-            return await (latest is null
-                ? ValueTask.FromResult(Enumerable.Empty<IAnalysisDatatypeItem>().ToList())
-                : latest.ToListAsync(ct)).ConfigureAwait(false);
+            return LatestRunOfEachDay(await _analyticsDm.LoadDailyAnalysisDataAsync(datatypeId, fromTime, toTime, ct).ToListAsync(ct).ConfigureAwait(false), itemId);
         }
 
         async Task<IEnumerable<IAnalysisDatatypeItem>> CheckStoreAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId, Func<Task<List<IAnalysisDatatypeItem>>> retrievalFunc, string name, CancellationToken ct)
@@ -737,6 +729,16 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
             }
             return Enumerable.Empty<IAnalysisDatatypeItem>();
         }
+    }
+
+    private static List<IAnalysisDatatypeItem> LatestRunOfEachDay(IEnumerable<IAnalysisDatatypeItem> items, ItemId itemId)
+    {
+        // keep only the most recent analysis run of each day of the requested period
+        return items.Where(x => itemId.IsAll || x.ItemId == itemId)
+            .GroupBy(x => x.AnalysisId)
+            .GroupBy(run => run.First().FromTime)
+            .SelectMany(day => day.MaxBy(run => run.Max(y => y.Timestamp))!)
+            .ToList();
     }
 
     #region Datatype enable / disable logic

@@ -111,25 +111,38 @@ public class AnalysisManagerTests
     [Fact]
     public async Task WeeklyAnalysisRunsTheMissingDays()
     {
+        Sample("pc1", Day, 9, 1);
         Sample("pc1", new DateOnly(2026, 2, 15), 9, 2);
         var manager = await StartAsync();
         await manager.RunDailyAnalysisAsync(App, ActivityTime, ItemId.All, Day, None);
 
         var items = await manager.RunWeeklyAnalysisAsync(App, ActivityTime, ItemId.All, new DateOnly(2026, 2, 9), None);
 
-        Assert.Equal(TimeSpan.FromHours(2), Assert.IsType<IntervalTotalItem>(Assert.Single(items)).Total);
+        // the latest run of each day, an empty item for a day without samples
+        Assert.Equal(7, items.Count());
+        Assert.Equal([TimeSpan.FromHours(1), TimeSpan.FromHours(2)], items.OfType<IntervalTotalItem>().OrderBy(i => i.FromTime).Select(i => i.Total));
         Assert.Equal(7, _dm.Analyses.Select(a => a.Item.AnalysisId).Distinct().Count());
+
+        // a week in progress answers with its days so far, and stores nothing for the days to come
+        var today = DateOnly.FromDateTime(DateTime.Now);
+        Sample("pc2", today.AddDays(-3), 9, 3);
+        var thisWeek = await manager.RunWeeklyAnalysisAsync(App, ActivityTime, ItemId.All, today.AddDays(-3), None);
+
+        Assert.Equal(TimeSpan.FromHours(3), Assert.IsType<IntervalTotalItem>(thisWeek.First()).Total);
+        Assert.All(_dm.Analyses, a => Assert.True(a.Item.FromTime < DateTimeOffset.Now));
     }
 
     [Fact]
     public async Task MonthlyAnalysisRunsEveryDayOfTheMonth()
     {
+        Sample("pc1", new DateOnly(2026, 2, 3), 9, 1);
         Sample("pc1", new DateOnly(2026, 2, 28), 9, 4);
         var manager = await StartAsync();
 
         var items = await manager.RunMonthlyAnalysisAsync(App, ActivityTime, ItemId.All, new DateOnly(2026, 2, 1), None);
 
-        Assert.Equal(TimeSpan.FromHours(4), Assert.IsType<IntervalTotalItem>(Assert.Single(items)).Total);
+        Assert.Equal(28, items.Count());
+        Assert.Equal([TimeSpan.FromHours(1), TimeSpan.FromHours(4)], items.OfType<IntervalTotalItem>().OrderBy(i => i.FromTime).Select(i => i.Total));
         Assert.Equal(28, _dm.Analyses.Select(a => a.Item.FromTime).Distinct().Count());
     }
 
