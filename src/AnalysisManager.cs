@@ -235,9 +235,9 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
 
         static (DateTimeOffset, DateTimeOffset) ComputeDailyTimeRange(DateOnly date, IDtpLog log)
         {
-            // The day starts at its own local midnight, with the UTC offset of that date.
+            // The day runs from its own local midnight to the next date's, each with the UTC offset of its date.
             var fromTime = date.ToLocalMidnight(TimeZoneInfo.Local.GetUtcOffset(date.ToDateTime(TimeOnly.MinValue)));
-            var toTime = fromTime.AddDays(1);
+            var toTime = date.AddDays(1).ToLocalMidnight(TimeZoneInfo.Local.GetUtcOffset(date.AddDays(1).ToDateTime(TimeOnly.MinValue)));
             ValidateTimeParameters(fromTime, toTime, log);
             return (fromTime, toTime);
         }
@@ -263,7 +263,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
 
         await ThrowIfDisabledDatatypeAsync(datatypeId, linkedToken.Token).ConfigureAwait(true);
         var fromTime = firstDayOfWeek.ToLocalMidnight(TimeZoneInfo.Local.GetUtcOffset(firstDayOfWeek.ToDateTime(TimeOnly.MinValue)));
-        var toTime = fromTime.AddDays(7);
+        var toTime = firstDayOfWeek.AddDays(7).ToLocalMidnight(TimeZoneInfo.Local.GetUtcOffset(firstDayOfWeek.AddDays(7).ToDateTime(TimeOnly.MinValue)));
         LogAction("Weekly Analysis", datatypeId, itemId, fromTime, toTime);
         ValidateTimeParameters(fromTime, toTime, _log);
 
@@ -364,7 +364,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
         // The range length follows the calendar: for February 2024 this gives 29 days, so toTime
         // is midnight on 1 March.
         var days = DateTime.DaysInMonth(monthAndYear.Year, monthAndYear.Month);
-        var toTime = fromTime.AddDays(days);
+        var toTime = new DateTimeOffset(fromTime.DateTime.AddDays(days), TimeZoneInfo.Local.GetUtcOffset(fromTime.DateTime.AddDays(days)));
         LogAction("Monthly Analysis", datatypeId, itemId, fromTime, toTime);
         ValidateTimeParameters(fromTime, toTime, _log);
 
