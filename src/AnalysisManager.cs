@@ -987,37 +987,41 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
     private void OnBaseInitialized(InitializationState state)
     {
         // The guard makes sure the load runs only once, even if both
-        // MonitorBaseInitializationAsync and the notification report PluginsInitialized.
-        if (!_baseInitialized && state == InitializationState.PluginsInitialized)
+        // MonitorBaseInitializationAsync and the notification report PluginsInitialized; the lock makes
+        // its check and set one step.
+        lock (_notificationSupport)
         {
-            _baseInitialized = true;
-            _ = Task.Run(async () =>
-                {
-                    try
+            if (!_baseInitialized && state == InitializationState.PluginsInitialized)
+            {
+                _baseInitialized = true;
+                _ = Task.Run(async () =>
                     {
-                        // States must be loaded before signalling initialization, because request
-                        // methods wait for start and then look up datatype states.
-                        await LoadDatatypeStatesAsync(_tokenSource.Token).ConfigureAwait(false);
-
-                        if (_notificationSupport.InitializationConditionsMet())
+                        try
                         {
-                            _notificationSupport.SignalInitialization();
+                            // States must be loaded before signalling initialization, because request
+                            // methods wait for start and then look up datatype states.
+                            await LoadDatatypeStatesAsync(_tokenSource.Token).ConfigureAwait(false);
+
+                            if (_notificationSupport.InitializationConditionsMet())
+                            {
+                                _notificationSupport.SignalInitialization();
+                            }
+
+                            // load the configuration profiles only if we haven't been using these.
+
+                            if (!_profilesLoaded)
+                            {
+                                // NOTE the following doesn't return until all the profiles have been loaded.
+
+                                await LoadConfigurationProfilesAsync(_tokenSource.Token).ConfigureAwait(false);
+                            }
                         }
-
-                        // load the configuration profiles only if we haven't been using these.
-
-                        if (!_profilesLoaded)
+                        catch (Exception x)
                         {
-                            // NOTE the following doesn't return until all the profiles have been loaded.
-
-                            await LoadConfigurationProfilesAsync(_tokenSource.Token).ConfigureAwait(false);
+                            _log.Warning(x, "OnBaseInitialized: An exception occurred while initializing");
                         }
-                    }
-                    catch (Exception x)
-                    {
-                        _log.Warning(x, "OnBaseInitialized: An exception occurred while initializing");
-                    }
-                });
+                    });
+            }
         }
     }
 
