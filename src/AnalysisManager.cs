@@ -178,7 +178,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
                 // Someone else is running this analysis, wait for it and use its results
 
                 var retValue = await WaitForRunningAnalysisAsync(
-                            clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, runningAnalysisKey, AlwaysDontCareDate(date), linkedToken.Token).ConfigureAwait(false);
+                            clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, runningAnalysisKey, IsOutsidePeriod(date), linkedToken.Token).ConfigureAwait(false);
                 // An empty result means the other run produced nothing usable yet (for example the
                 // day is still in progress), so fall through and try the remaining sources and
                 // finally run the analysis ourselves.
@@ -197,7 +197,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
                 // Someone else is running this analysis for all items, wait for it and use its results
 
                 var retValue = await WaitForRunningAnalysisAsync(
-                    clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, ranAllKey, AlwaysDontCareDate(date), linkedToken.Token).ConfigureAwait(false);
+                    clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, ranAllKey, IsOutsidePeriod(date), linkedToken.Token).ConfigureAwait(false);
                 if (retValue.Any())
                 {
                     _log.Debug($"Fulfilling {clientAppId} request for {datatypeId}{(itemId.IsSpecific ? $" and itemId {itemId}" : "")} from a concurrently ran analysis for all items");
@@ -208,7 +208,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
             {
                 // Check the DataManager first, just in case another request was handled for this day before we acquired the lock
 
-                var retValue = await CheckForCachedDataAsync(clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, AlwaysDontCareDate(date), linkedToken.Token).ConfigureAwait(false);
+                var retValue = await CheckForCachedDataAsync(clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, IsOutsidePeriod(date), linkedToken.Token).ConfigureAwait(false);
 
                 if (retValue.Any())
                 {
@@ -242,7 +242,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
             return (fromTime, toTime);
         }
 
-        static Func<DateTimeOffset, bool> AlwaysDontCareDate(DateOnly date)
+        static Func<DateTimeOffset, bool> IsOutsidePeriod(DateOnly date)
         {
             // The predicate is true once "now" is no longer on the analysed day. For example, for
             // 2024-03-05 it is false all that day and true from the next day, so cached results of
@@ -280,7 +280,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
             {
                 // Someone else is running this analysis, wait for it and use its results
 
-                var retValue = await WaitForRunningAnalysisAsync(clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, runningAnalysisKey, AlwaysDontCareDate(expectedDates.Select(x => x.ToDateOnly())), linkedToken.Token).ConfigureAwait(false);
+                var retValue = await WaitForRunningAnalysisAsync(clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, runningAnalysisKey, IsOutsidePeriod(expectedDates.Select(x => x.ToDateOnly())), linkedToken.Token).ConfigureAwait(false);
                 if (retValue.Any())
                 {
                     _log.Debug($"Fulfilling {clientAppId} request for {datatypeId}{(itemId.IsSpecific ? $" and itemId {itemId}" : "")} from a concurrently ran analysis");
@@ -293,7 +293,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
                 // Someone else is running this analysis for all items, wait for it and use its results
 
                 var retValue = await WaitForRunningAnalysisAsync(
-                        clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, ranAllKey, AlwaysDontCareDate(expectedDates.Select(x => x.ToDateOnly())), linkedToken.Token).ConfigureAwait(false);
+                        clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, ranAllKey, IsOutsidePeriod(expectedDates.Select(x => x.ToDateOnly())), linkedToken.Token).ConfigureAwait(false);
                 if (retValue.Any())
                 {
                     _log.Debug($"Fulfilling {clientAppId} request for {datatypeId}{(itemId.IsSpecific ? $" and itemId {itemId}" : "")} from a concurrently ran analysis for all items");
@@ -321,7 +321,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
             {
                 // Check the DataManager
 
-                var retValue = await CheckForCachedDataAsync(clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, AlwaysDontCareDate(expectedDates.Select(x => x.ToDateOnly())), linkedToken.Token).ConfigureAwait(false);
+                var retValue = await CheckForCachedDataAsync(clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, IsOutsidePeriod(expectedDates.Select(x => x.ToDateOnly())), linkedToken.Token).ConfigureAwait(false);
 
                 if (retValue.Any())
                 {
@@ -340,7 +340,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
             lockedAll?.Dispose();
         }
 
-        static Func<DateTimeOffset, bool> AlwaysDontCareDate(IEnumerable<DateOnly> dates)
+        static Func<DateTimeOffset, bool> IsOutsidePeriod(IEnumerable<DateOnly> dates)
         {
             // True only when "now" is outside every day of the period, meaning the whole period is
             // either over or not yet started.
@@ -379,7 +379,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
             {
                 // Someone else is running this analysis, wait for it and use its results
 
-                var retValue = await WaitForRunningAnalysisAsync(clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, runningAnalysisKey, AlwaysDontCareDate(expectedDates.Select(x => x.ToDateOnly())), linkedToken.Token).ConfigureAwait(false);
+                var retValue = await WaitForRunningAnalysisAsync(clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, runningAnalysisKey, IsOutsidePeriod(expectedDates.Select(x => x.ToDateOnly())), linkedToken.Token).ConfigureAwait(false);
                 if (retValue.Any())
                 {
                     _log.Debug($"Fulfilling {clientAppId} request for {datatypeId}{(itemId.IsSpecific ? $" and itemId {itemId}" : "")} from a concurrently ran analysis");
@@ -392,7 +392,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
                 // Someone else is running this analysis for all items, wait for it and use its results
 
                 var retValue = await WaitForRunningAnalysisAsync(
-                    clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, ranAllKey, AlwaysDontCareDate(expectedDates.Select(x => x.ToDateOnly())), linkedToken.Token).ConfigureAwait(false);
+                    clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, ranAllKey, IsOutsidePeriod(expectedDates.Select(x => x.ToDateOnly())), linkedToken.Token).ConfigureAwait(false);
                 if (retValue.Any())
                 {
                     _log.Debug($"Fulfilling {clientAppId} request for {datatypeId}{(itemId.IsSpecific ? $" and itemId {itemId}" : "")} from a concurrently ran analysis for all items");
@@ -415,7 +415,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
             }
             {
                 // Check the DataManager, just in case another request was handled for a day involved in this request before we acquired the lock
-                var retValue = await CheckForCachedDataAsync(clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, AlwaysDontCareDate(expectedDates.Select(x => x.ToDateOnly())), linkedToken.Token).ConfigureAwait(false);
+                var retValue = await CheckForCachedDataAsync(clientAppId, datatypeId, itemId, fromTime, toTime, cacheKey, IsOutsidePeriod(expectedDates.Select(x => x.ToDateOnly())), linkedToken.Token).ConfigureAwait(false);
 
                 if (retValue.Any())
                 {
@@ -432,7 +432,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
             lockedAll?.Dispose();
         }
 
-        static Func<DateTimeOffset, bool> AlwaysDontCareDate(IEnumerable<DateOnly> dates)
+        static Func<DateTimeOffset, bool> IsOutsidePeriod(IEnumerable<DateOnly> dates)
         {
             return d => !dates.Contains(d.ToDateOnly());
         }
@@ -584,7 +584,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
             // collection details
             // datatype details: FromTime, ToTime, AnalysisType, AnalysisId, InputQuality
             // and last but not least the datatypeitems base class properties
-            var analysisId = computeScore(analysis, metadata!, samples, collectionComparer);
+            var analysisId = setAnalysisDetails(analysis, metadata!, samples, collectionComparer);
 
             await _analyticsDm.SaveAnalysisDatatypeAsync(datatypeId, analysis.Select(x => new ItemAndAppIds<IAnalysisDatatypeItem>(x, [clientAppId])), ct).ConfigureAwait(false);
 
@@ -603,7 +603,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
 
             return analysis;
 
-            AnalysisId computeScore(
+            AnalysisId setAnalysisDetails(
                 IEnumerable<IAnalysisDatatypeItem> analysis,
                 IAnalysisDatatypeMetadata metadata,
                 Dictionary<(Type, DatatypeId), List<DependencySample>> samples,
