@@ -26,7 +26,6 @@ using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 using Torritix.TechHub.Sdk.Exceptions;
 using Torritix.TechHub.Sdk.Metadata;
-using System.Collections;
 
 namespace Torritix.TechHub.Analytics.AnalysisManager;
 
@@ -145,9 +144,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
         LogAction("Custom Analysis", datatypeId, itemId, fromTime, toTime);
         ValidateTimeParameters(fromTime, toTime, _log);
 
-        var retValue = await RunAnalysisInternalAsync(clientAppId, datatypeId, itemId, fromTime, toTime, AnalysisType.SpontaneousCustom, linkedToken.Token).ConfigureAwait(true);
-
-        return retValue;
+        return await RunAnalysisInternalAsync(clientAppId, datatypeId, itemId, fromTime, toTime, AnalysisType.SpontaneousCustom, linkedToken.Token).ConfigureAwait(true);
     }
 
     public async Task<IEnumerable<IAnalysisDatatypeItem>> RunDailyAnalysisAsync(
@@ -626,8 +623,8 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
                     an.AnalysisId = analysisId;
                     an.AnalysisType = analysisType;
                     an.InputQuality = analysisScore;
-                    an.PluginId = metadata!.PluginId!;
-                    an.PluginVersion = metadata!.PluginVersion!;
+                    an.PluginId = metadata.PluginId!;
+                    an.PluginVersion = metadata.PluginVersion!;
                 }
 
                 return analysisId;
@@ -861,7 +858,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
     {
         // Matches the started plugin by plugin GUID. It returns null when that analyzer has not
         // been started, and the null is not checked before use.
-        return (IAnalyzer?)StartedPlugins.Cast<IAgentPlugin>().FirstOrDefault(p => p.GetAgentPluginInfo().PluginGuid == metadata.PluginId);
+        return StartedPlugins.FirstOrDefault(p => p.GetAgentPluginInfo().PluginGuid == metadata.PluginId);
     }
 
     private async Task LoadDatatypeStatesAsync(CancellationToken ct)
