@@ -232,9 +232,9 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
 
         static (DateTimeOffset, DateTimeOffset) ComputeDailyTimeRange(DateOnly date, IDtpLog log)
         {
-            // The day runs from its own local midnight to the next date's, each with the UTC offset of its date.
-            var fromTime = date.ToLocalMidnight(TimeZoneInfo.Local.GetUtcOffset(date.ToDateTime(TimeOnly.MinValue)));
-            var toTime = date.AddDays(1).ToLocalMidnight(TimeZoneInfo.Local.GetUtcOffset(date.AddDays(1).ToDateTime(TimeOnly.MinValue)));
+            // The day runs from its own local midnight to the next date's.
+            var fromTime = LocalMidnight(date);
+            var toTime = LocalMidnight(date.AddDays(1));
             ValidateTimeParameters(fromTime, toTime, log);
             return (fromTime, toTime);
         }
@@ -259,8 +259,8 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
         using var linkedToken = base.LinkToken(ct);
 
         await ThrowIfDisabledDatatypeAsync(datatypeId, linkedToken.Token).ConfigureAwait(true);
-        var fromTime = firstDayOfWeek.ToLocalMidnight(TimeZoneInfo.Local.GetUtcOffset(firstDayOfWeek.ToDateTime(TimeOnly.MinValue)));
-        var toTime = firstDayOfWeek.AddDays(7).ToLocalMidnight(TimeZoneInfo.Local.GetUtcOffset(firstDayOfWeek.AddDays(7).ToDateTime(TimeOnly.MinValue)));
+        var fromTime = LocalMidnight(firstDayOfWeek);
+        var toTime = LocalMidnight(firstDayOfWeek.AddDays(7));
         LogAction("Weekly Analysis", datatypeId, itemId, fromTime, toTime);
         ValidateTimeParameters(fromTime, toTime, _log);
 
@@ -361,7 +361,7 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
         // The range length follows the calendar: for February 2024 this gives 29 days, so toTime
         // is midnight on 1 March.
         var days = DateTime.DaysInMonth(monthAndYear.Year, monthAndYear.Month);
-        var toTime = new DateTimeOffset(fromTime.DateTime.AddDays(days), TimeZoneInfo.Local.GetUtcOffset(fromTime.DateTime.AddDays(days)));
+        var toTime = LocalMidnight(fromTime.ToDateOnly().AddDays(days));
         LogAction("Monthly Analysis", datatypeId, itemId, fromTime, toTime);
         ValidateTimeParameters(fromTime, toTime, _log);
 
@@ -726,6 +726,12 @@ public class AnalysisManager : BaseAnalyticsManager<IAnalyzer, IAnalysisDatatype
             }
             return Enumerable.Empty<IAnalysisDatatypeItem>();
         }
+    }
+
+    private static DateTimeOffset LocalMidnight(DateOnly date)
+    {
+        // each date's midnight carries that date's own UTC offset, so ranges spanning a daylight saving change stay exact
+        return date.ToLocalMidnight(TimeZoneInfo.Local.GetUtcOffset(date.ToDateTime(TimeOnly.MinValue)));
     }
 
     private static List<IAnalysisDatatypeItem> LatestRunOfEachDay(IEnumerable<IAnalysisDatatypeItem> items, ItemId itemId)
